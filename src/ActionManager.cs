@@ -85,7 +85,7 @@ public class ActionManager : MonoBehaviour {
     }
 
     public void useSpecialCard() {
-        // Marked used before the switch, so the card counts as spent even when cards 2, 3 or 5 are
+        // Marked used before the switch, so the card counts as spent even when cards 4 or 6 are
         // cancelled for lacking a target, and for ids outside 1..7.
         specialCardUsed = true;
         switch (specialCard) {
@@ -93,20 +93,20 @@ public class ActionManager : MonoBehaviour {
                 GameManager.instance.isInfluencer = true;
                 sendSpecialCard();
                 break;
-            case 2:
-            case 3:
-            case 5:
-                // Cards 2, 3 and 5 need a selected target player; 1, 4, 6 and 7 do not.
+            case 4:
+            case 6:
+                // Cards 4 and 6 need a selected target player; 1, 2, 3, 5 and 7 do not.
                 if(GameManager.instance.playerVisualized >= 0) {
                     sendSpecialCard();
                 } else {
                     showPlayerNoSelected();
                 }
                 break;
-            case 4:
+            case 2:
+            case 3:
                 sendSpecialCard();
                 break;
-            case 6:
+            case 5:
                 GameManager.instance.isSuperCenser = true;
                 sendSpecialCard();
                 break;

@@ -36,6 +36,10 @@ public class CanvasManager : MonoBehaviour {
     /// </summary>
     public int closeAlertDialogAction;
 
+    public enum ENUM_CLOSE_ALERT_DIALOG_ACTION {
+        NOTHING = 0
+    }
+
     /// <summary>
     /// Index 0 is unused black; indices 1..8 match character numbers. Entries are RRGGBB and
     /// callers may append AA.

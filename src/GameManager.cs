@@ -355,7 +355,7 @@ public class GameManager : MonoBehaviour {
 		post.transform.GetChild(4).GetChild(1).GetComponent<Image>().color = new Color(alpha.r, alpha.g, alpha.b, 1);
 	}
 	public void sendSpecialCard(int specialCard) {
-		NetworkManager.instance.EmitSpecialCard(playerVisualized, specialCard);
+		NetworkManager.instance.EmitSpecialCard(playersCharacters[playerVisualized+1], specialCard);
 	}
 	public IEnumerator showSpecialCardUsed(int specialCard) {
 		post.transform.GetChild(5).gameObject.SetActive(true);

@@ -64,6 +64,7 @@ public class LocalizedManager : MonoBehaviour
 
 
         }
+        PlayerPrefs.SetInt("Localize", currentLanguageInt);
         notifyLanguageChange();
     }
 

@@ -93,6 +93,6 @@ public class SituationManager : MonoBehaviour
         // "SituationDescription4".
         CanvasManager.instance.ShowAlertDialog(LocalizedText.instance.GetTextByString("SituationDescription" + currentSituation), true, true);
 
-        CanvasManager.instance.closeAlertDialogAction = CanvasManager.ENUM_CLOSE_ALERT_DIALOG_ACTION.NOTHING;
+        CanvasManager.instance.closeAlertDialogAction = (int)CanvasManager.ENUM_CLOSE_ALERT_DIALOG_ACTION.NOTHING;
     }
 }

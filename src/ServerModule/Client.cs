@@ -32,6 +32,18 @@ namespace ServerModule
         public int reactions;
         public int totalFollowers;
 
+        /// <summary>
+        /// Special cards the server applies, by card number.
+        /// </summary>
+        public enum specialCardEnum
+        {
+            BOOST = 2,
+            VIRAL = 3,
+            REPORT = 4,
+            RESET = 6,
+            TROLL = 7
+        }
+
         public Client()
         {
             connected = true;

@@ -888,27 +888,27 @@ namespace ServerModule
                             {
                                 client.Value.totalFollowers += 5;
                             }
+                        }
+                    }
 
-                            //add special card plus/minus 20
-                            client.Value.totalFollowers += client.Value.specialsFollowers[i];
+                    //add special card plus/minus 20
+                    client.Value.totalFollowers += client.Value.specialsFollowers[i];
 
-                            //viral card: add twice the positive followers of that round
-                            if (client.Value.viral && client.Value.viralRound == i)
-                            {
-                                if (client.Value.followers[i] > 0)
-                                {
-                                    client.Value.totalFollowers += client.Value.followers[i] * 2;
-                                }
-                            }
+                    //viral card: add twice the positive followers of that round
+                    if (client.Value.viral && client.Value.viralRound == i)
+                    {
+                        if (client.Value.followers[i] > 0)
+                        {
+                            client.Value.totalFollowers += client.Value.followers[i] * 2;
+                        }
+                    }
 
-                            //troll card: add twice the negative followers of that round
-                            if (client.Value.trolled && client.Value.trolledRound == i)
-                            {
-                                if (client.Value.followers[i] < 0)
-                                {
-                                    client.Value.totalFollowers += client.Value.followers[i] * 2;
-                                }
-                            }
+                    //troll card: add twice the negative followers of that round
+                    if (client.Value.trolled && client.Value.trolledRound == i)
+                    {
+                        if (client.Value.followers[i] < 0)
+                        {
+                            client.Value.totalFollowers += client.Value.followers[i] * 2;
                         }
                     }
 
