@@ -124,6 +124,14 @@ public sealed class Device : IDisposable
         Do("click player/BtnComment", "click " + path, "click " + path + "/Button");
     }
 
+    /// <summary>This player comments, then the peer does (CommentA1); on to this player's reaction.</summary>
+    public void BothComment(Peer peer)
+    {
+        Comment(0);
+        peer.Send("EMIT_COMMENT," + peer.id + ",square,CommentA1");
+        MyTurn("BtnAction");
+    }
+
     /// <summary>Looks at the other player's comment, then reacts to it.</summary>
     public void React(int action)
     {

@@ -167,9 +167,7 @@ public class JobTests : IDisposable
         using (Peer peer = device.StartGame())
         {
             int mine = CharacterManager.instance.characterSelected;
-            device.Comment(0);
-            peer.Send("EMIT_COMMENT,peer1,square,CommentA1");
-            device.MyTurn("BtnAction");
+            device.BothComment(peer);
             device.React(0);
             Assert.Equal(LocalizedText.instance.GetTextByString("CommentA1"), GameManager.instance.post.transform.GetChild(4).GetChild(0).GetComponent<TextMeshProUGUI>().text);
             peer.Send("EMIT_ACTION,peer1," + mine + ",1,0,0");
@@ -189,9 +187,7 @@ public class JobTests : IDisposable
     {
         using (Peer peer = device.StartGame())
         {
-            device.Comment(0);
-            peer.Send("EMIT_COMMENT,peer1,square,CommentA1");
-            device.MyTurn("BtnAction");
+            device.BothComment(peer);
             GameManager.instance.gameInfo[GameManager.instance.gameInfo.Length - 1] = "6";
             device.Do("click roomFor2/Player1", "click player/BtnAction", "click BtnSpecials");
             Assert.Equal(Device.Word(W.Special6), device.Text("Special/Text"));
@@ -213,9 +209,7 @@ public class JobTests : IDisposable
             for (int post = 1; post <= 3; post++)
             {
                 device.MyTurn("BtnComment");
-                device.Comment(0);
-                peer.Send("EMIT_COMMENT,peer1,square,CommentA1");
-                device.MyTurn("BtnAction");
+                device.BothComment(peer);
                 device.React(0);
                 peer.Send("EMIT_ACTION,peer1," + mine + ",0,0,0");
                 device.MyTurn("BtnAction");
@@ -284,9 +278,7 @@ public class JobTests : IDisposable
             Assert.Equal(LocalizedText.instance.GetTextByString("Character" + CharacterManager.instance.characterSelected + "Name"), device.Text("characterName"));
             device.Do("click BtnClose");
 
-            device.Comment(0);
-            peer.Send("EMIT_COMMENT,peer1,square,CommentA1");
-            device.MyTurn("BtnAction");
+            device.BothComment(peer);
             device.Do("click player/BtnAction", "click BtnSpecials", "click Special/BtnInfo");
             Assert.Equal(LocalizedText.instance.GetTextByString("Special" + GameManager.instance.gameInfo.Last() + "Description"), device.Alert());
         }
