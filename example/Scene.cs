@@ -128,10 +128,11 @@ public static class Scene
         Btn(player, "BtnAction", actionManager.printActions);
         Add<Image>(player, "CommentImg");
         Add<Text>(player, "Text");
+        GameObject[] rooms = new GameObject[9];
         GameObject[][] seats = new GameObject[9][];
         for (int size = 2; size <= 8; size++)
         {
-            GameObject room = Obj("roomFor" + size, game, false);
+            GameObject room = rooms[size] = Obj("roomFor" + size, game, false);
             seats[size] = new GameObject[size - 1];
             for (int k = 0; k < size - 1; k++)
             {
@@ -145,13 +146,13 @@ public static class Scene
                 seats[size][k] = button.gameObject;
             }
         }
-        gameManager.roomFor2 = seats[2][0].transform.parent.gameObject;
-        gameManager.roomFor3 = seats[3][0].transform.parent.gameObject;
-        gameManager.roomFor4 = seats[4][0].transform.parent.gameObject;
-        gameManager.roomFor5 = seats[5][0].transform.parent.gameObject;
-        gameManager.roomFor6 = seats[6][0].transform.parent.gameObject;
-        gameManager.roomFor7 = seats[7][0].transform.parent.gameObject;
-        gameManager.roomFor8 = seats[8][0].transform.parent.gameObject;
+        gameManager.roomFor2 = rooms[2];
+        gameManager.roomFor3 = rooms[3];
+        gameManager.roomFor4 = rooms[4];
+        gameManager.roomFor5 = rooms[5];
+        gameManager.roomFor6 = rooms[6];
+        gameManager.roomFor7 = rooms[7];
+        gameManager.roomFor8 = rooms[8];
         gameManager.playersRoomFor2 = seats[2];
         gameManager.playersRoomFor3 = seats[3];
         gameManager.playersRoomFor4 = seats[4];
