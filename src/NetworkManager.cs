@@ -92,8 +92,8 @@ public class NetworkManager : MonoBehaviour
                 udpClient.connect(host, serverPort, clientPort);
 
 
-                // Handlers are registered right after connect, on each call that reaches this
-                // branch.
+                // Handlers are registered right after connect; On keeps one of each, however often
+                // this branch is reached.
                 udpClient.On("PONG", OnPrintPongMsg);
                 udpClient.On("ROOM_COMPLETE", OnRoomComplete);
                 udpClient.On("CHARACTER_SELECTED", OnCharacterSelected);

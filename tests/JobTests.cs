@@ -81,7 +81,7 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void AnEmptyRoomNumberAndARoomThatNeverAnswersEachGiveTheirAlert()
+    public void AnEmptyRoomNumberAndARoomThatNeverAnswersEachGiveTheirAlertThenAJoinLaysEachPlayerOutOnce()
     {
         device.OpenLobby();
 
@@ -91,6 +91,11 @@ public class JobTests : IDisposable
         Assert.True(CanvasManager.instance.loadingImg.enabled);
         device.Until(() => device.Alert() != null);
         Assert.Equal(Device.Word(W.ServerDisconnected1) + RoomNumber() + Device.Word(W.ServerDisconnected2), device.Alert());
+
+        using (device.StartGame())
+        {
+            Assert.Equal(2, GameManager.instance.playersCharacters.Count);
+        }
     }
 
     [Fact]

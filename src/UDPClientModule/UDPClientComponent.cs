@@ -212,14 +212,17 @@ namespace UDPClientModule
         // REGISTRA UN HANDLER EN LA LISTA DE EVENTOS
         public void On(string ev, Action<SocketUDPEvent> callback)
         {
-            // Handlers for the same event run in the order they were registered, and adding one
-            // twice makes it run twice.
+            // Handlers for the same event run in the order they were registered; a handler the
+            // event already has is not added again, so it runs once per message.
             if (!handlers.ContainsKey(ev))
             {
                 handlers[ev] = new List<Action<SocketUDPEvent>>();
             }
 
-            handlers[ev].Add(callback);
+            if (!handlers[ev].Contains(callback))
+            {
+                handlers[ev].Add(callback);
+            }
         }
 
         // ENVIA UN PAQUETE AL SERVIDOR (INVOCAR OPERACIÓN EN EL SERVIDOR)
