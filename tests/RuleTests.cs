@@ -65,6 +65,25 @@ public class RuleTests : IDisposable
     }
 
     [Fact]
+    public void AfterATurnWithTwoReactionsTheNextPostStartsWithSeatZero()
+    {
+        PeersAtFirstPost(2);
+        Peer p0 = peers[0], p1 = peers[1];
+        foreach (Peer p in peers) p.Send("EMIT_COMMENT," + p.id + ",square,CommentA1");
+        p0.Send("EMIT_ACTION,p0," + p1.character + ",0,0,0");
+        p1.Send("EMIT_ACTION,p1," + p0.character + ",0,1,0");
+        p1.Send("EMIT_ACTION,p1," + p0.character + ",0,0,0");
+        p0.Send("EMIT_ACTION,p0," + p1.character + ",0,0,0");
+        peers.ForEach(p => p.Send("CLIENT_READY," + p.id + ",square"));
+        p0.Expect("SHOW_POST");
+
+        p0.Send("EMIT_COMMENT,p0,square,CommentA2");
+
+        device.Until(() => Server.instance.connectedClients.Values.Sum(c => c.comments.Count) == 3);
+        Assert.Equal(2, Server.instance.connectedClients["p0"].comments.Count);
+    }
+
+    [Fact]
     public void CharactersAreDrawnFromTheSituationsLists()
     {
         device.CreateRoom(2, join: false);

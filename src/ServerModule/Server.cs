@@ -834,6 +834,8 @@ namespace ServerModule
             if (count == connectedClients.Count)
             {
                 mode = 0;
+                // The next post starts with seat 0, the seat that emitShowPost announces.
+                currentPlayerTurn = 0;
                 currentSituationPost++;
                 calculateFollowersAllPlayers();
             }
