@@ -121,6 +121,8 @@ public class LocalizedManager : MonoBehaviour
     {
         if (PlayerPrefs.HasKey("Localize"))
         {
+            // The saved value is the language menus' choice, so they show the language restored.
+            currentLanguageInt = PlayerPrefs.GetInt("Localize");
             // Stored values 0–3 are mapped; any other stored value, English included, leaves
             // currentLanguage as set in the inspector.
             switch (PlayerPrefs.GetInt("Localize"))

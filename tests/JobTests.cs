@@ -36,6 +36,7 @@ public class JobTests : IDisposable
         device.Dispose();
         device = new Device(keepSavedChoices: true);
         Assert.Equal("Començar", device.Text("BtnStart/Text"));
+        Assert.Equal("Catalán", device.Text("DropdownLanguage/Label"));
     }
 
     [Fact]
