@@ -47,7 +47,8 @@ public class ActionManager : MonoBehaviour {
             if(specialCard != 0 && !specialCardUsed){
                 specialCardObj.GetComponent<Image>().sprite = Resources.Load<Sprite>("Textures/Specials/special_" + specialCard);    
                 specialCardObj.transform.GetChild(0).GetComponent<Text>().text = LocalizedText.instance.GetTextByString("Special" + specialCard);
-                // Restores full opacity, undoing the 0.5 alpha set by sendSpecialCard.
+                // Unlocks the card and restores full opacity, undoing what sendSpecialCard set.
+                specialCardObj.GetComponent<Button>().interactable = true;
                 specialCardObj.transform.GetChild(0).GetComponent<Text>().color = new Color(specialCardObj.transform.GetChild(0).GetComponent<Text>().color.r, specialCardObj.transform.GetChild(0).GetComponent<Text>().color.g, specialCardObj.transform.GetChild(0).GetComponent<Text>().color.b, 1.0f);
             }            
         }
@@ -126,7 +127,7 @@ public class ActionManager : MonoBehaviour {
             }
         }
         // Dims and locks the card so it cannot be played twice in one game; resetGame clears
-        // specialCardUsed.
+        // specialCardUsed, so printActions unlocks the next game's card.
         specialCardObj.GetComponent<Button>().interactable = false;
         specialCardObj.transform.Find("Text").GetComponent<Text>().color = new Color(specialCardObj.transform.Find("Text").GetComponent<Text>().color.r, specialCardObj.transform.Find("Text").GetComponent<Text>().color.g, specialCardObj.transform.Find("Text").GetComponent<Text>().color.b, 0.5f);
 

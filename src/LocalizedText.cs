@@ -155,7 +155,7 @@ public class LocalizedText : MonoBehaviour
             "TROLL", "Aquesta carta multiplica per dos els efectes negatius d’un Comentari.",
             "¿Segur que vols abandonar la partida?\nNo podràs unir-te a ella més tard.",
             "Creat per:", "Començar", "\nEn un futur no molt llunyà, un grup d’éssers de diversos planetes formen part d’Andrò-meda, una escola de Comunicació intergalàctica.\n\nDurant la seva estància a l’escola d’Andròmeda els éssers analitzen diferents situacions o fets que s’esdevenen en diferents planetes de la Galàxia, coneixent que ha aparegut un forat negre que està creixent i està fent desaparèixer tot allò que s’hi troba.\n\nAquest grup d’éssers ha d’implicar-se i actuar per contrarestar el creixement del forat negre, que s’alimenta del discurs d’odi.\n\nPerò les diferents circumstàncies faran que aquesta tasca de treballar per minimitzar el forat negre no sigui gens senzilla.\n\n",
-            "Un/a jugador/a ha de crear la sala triant la missió i se li assignarà un nº de sala. La resta de jugadors/es s'uniran al nº de sala que s'indica.\n\nConnecteu-vos tots/es a la mateixa xarxa Wifi per a que funcioni!", "Durant la partida recorda ser fidel al teu personatge.", "Durant la partida recorda ser fidel al teu personatge.", "Ara toca reaccionar als comentaris dels teus companys/es. Guanyarà la persona que aconsegueixi més followers!", "Contoso Youth, Fabrikam Solidarity, Northwind y Tailspin (Sample Classroom)", 
+            "Un/a jugador/a ha de crear la sala triant la missió i se li assignarà un nº de sala. La resta de jugadors/es s'uniran al nº de sala que s'indica.\n\nConnecteu-vos tots/es a la mateixa xarxa Wifi per a que funcioni!", "Durant la partida recorda ser fidel al teu personatge.", "És el moment de fer un comentari sobre la publicació.", "Ara toca reaccionar als comentaris dels teus companys/es. Guanyarà la persona que aconsegueixi més followers!", "Contoso Youth, Fabrikam Solidarity, Northwind y Tailspin (Sample Classroom)", 
             "1 Jugadore", "2 Jugadors", "3 Jugadors", "4 Jugadors", "5 Jugadors", "6 Jugadors", "7 Jugadors", "8 Jugadors",
             "No sembles estar connectat a Internet...", "Crea una sala o uneix-te a una ja existent", "Esperant la resta de jugadors...",
             "Desconnexió",
@@ -300,10 +300,8 @@ public class LocalizedText : MonoBehaviour
     /// </summary>
     void Start()
     {
-        // OnTextChange writes only to a Text on this same object. An object that carries just an
-        // InputField gets a null from GetComponent here and throws, so such objects need
-        // OnLanguageChange instead.
-        OnTextChange();
+        // OnLanguageChange fills the hint of an InputField or else a Text on this same object.
+        OnLanguageChange();
     }
 
     /// <summary>

@@ -150,5 +150,12 @@ public class RuleTests : IDisposable
         ActionManager.instance.specialCard = 5;
         ActionManager.instance.useSpecialCard();
         Assert.True(GameManager.instance.isSuperCenser);
+
+        // Back in the lobby, the next game's card can be played again.
+        CanvasManager.instance.OpenScreen(0);
+        GameManager.instance.playersCharacters = new List<int> { 3, 5 };
+        GameManager.instance.gameInfo = new[] { "SHOW_POST", "1", "2", "1", "7" };
+        ActionManager.instance.printActions();
+        Assert.True(ActionManager.instance.specialCardObj.GetComponent<Button>().interactable);
     }
 }
