@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using ServerModule;
@@ -88,8 +89,10 @@ public class JobTests : IDisposable
 
         device.Do("click BtnJoin");
         Assert.Equal(Device.Word(W.ServerEmpty), device.Alert());
-        device.Do("click btnOK", "type RoomNumber " + RoomNumber(), "click BtnJoin");
+        device.Do("click btnOK", "type RoomNumber " + RoomNumber(), "click BtnJoin", "wait 1", "click BtnJoin", "wait 1");
         Assert.True(CanvasManager.instance.loadingImg.enabled);
+        // The second try closes the socket of the first: one socket holds the player's port.
+        Assert.Single(File.ReadAllLines("/proc/net/udp"), line => line.Contains(":" + NetworkManager.instance.clientPort.ToString("X4") + " "));
         device.Until(() => device.Alert() != null);
         Assert.Equal(Device.Word(W.ServerDisconnected1) + RoomNumber() + Device.Word(W.ServerDisconnected2), device.Alert());
 

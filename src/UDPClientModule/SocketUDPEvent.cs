@@ -25,7 +25,7 @@ namespace UDPClientModule
 
         public override string ToString()
         {
-            return string.Format("[SocketIOEvent: name={0}, data={1}]", name, pack.ToString());
+            return string.Format("[SocketIOEvent: name={0}, data={1}]", name, string.Join(",", pack));
         }
     }
 }

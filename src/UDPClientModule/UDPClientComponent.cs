@@ -91,13 +91,13 @@ namespace UDPClientModule
 
         public void connect(string _serverURL, int _serverPort, int _clientPort)
         {
-            // A running listener is stopped first so the new one can bind clientPort again.
+            // The socket of an earlier connect is closed and a running listener stopped first, so
+            // the new one can bind clientPort again.
             if (tListenner != null)
             {
+                disconnect();
                 if (tListenner.IsAlive)
                 {
-                    disconnect();
-
                     // Busy-waits until the aborted thread is no longer alive.
                     while (tListenner != null)
                     {
@@ -149,11 +149,25 @@ namespace UDPClientModule
             {
                 if (udpClient != null)
                 {
-                    // EndReceive fills endPoint with the sender's address; it is read right after
-                    // this.
-                    byte[] recv = udpClient.EndReceive(res, ref endPoint);
+                    byte[] recv = null;
+                    try
+                    {
+                        // EndReceive fills endPoint with the sender's address; it is read right
+                        // after this.
+                        recv = udpClient.EndReceive(res, ref endPoint);
 
-                    MessageReceived(recv, endPoint.Address.ToString(), endPoint.Port);
+                        MessageReceived(recv, endPoint.Address.ToString(), endPoint.Port);
+                    }
+                    catch (SocketException)
+                    {
+                        // A failed receive, such as a connection reset, loses only that datagram.
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The receive of a socket that disconnect closed; the one connect opened
+                        // since has its own.
+                        return;
+                    }
 
                     if (recv != null)
                     {
@@ -173,8 +187,7 @@ namespace UDPClientModule
                             }
                         }
                     }
-                    // Starts the next receive; an exception from EndReceive above skips this line
-                    // and ends the receive loop.
+                    // Starts the next receive, also after a failed one.
                     udpClient.BeginReceive(OnWaitPacketsCallback, null);
                 }
             }
@@ -262,6 +275,8 @@ namespace UDPClientModule
             }
             catch (Exception ex)
             {
+                // A failed send loses only this message; later ones are still sent.
+                udpSocketState = UDPSocketState.CONNECTED;
                 listenerInput = ex.Message;
                 Debug.Log(ex.Message);
                 CanvasManager.instance.writeLog(ex.Message);
