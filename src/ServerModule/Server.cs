@@ -245,6 +245,7 @@ namespace ServerModule
                 while (tListenner != null && tListenner.IsAlive) { }
             }
             serverSocketPort = _serverPort;
+            stopServer = false;
             tListenner = new Thread(new ThreadStart(OnListeningClients));
             tListenner.IsBackground = true;
             tListenner.Start();
@@ -1121,7 +1122,7 @@ namespace ServerModule
             udpServerState = UDPServerState.DISCONNECTED;
             resetServer();
 
-            stopServer = false;
+            stopServer = true;
             if (udpServer != null)
             {
                 udpServer.Close();
