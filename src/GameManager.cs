@@ -112,13 +112,13 @@ public class GameManager : MonoBehaviour {
         }
         int actualPos = 0;
         // With 4 players and this client in seat 2, the slots show seats 3, 0, 1.
-        int normalizePlayerBy15 = myPlayerCharacterPos;
+        int seat = myPlayerCharacterPos;
         for(int playerPos = 0; playerPos < players.Count-1; playerPos++) {
-            normalizePlayerBy15++;
-            if(normalizePlayerBy15 == players.Count) {
-                normalizePlayerBy15 = 0;
+            seat++;
+            if(seat == players.Count) {
+                seat = 0;
             }
-            int characterSelected = players[normalizePlayerBy15];
+            int characterSelected = players[seat];
             roomFor[actualPos].transform.Find("Image").GetComponent<Image>().sprite = Resources.Load<Sprite>("Textures/Characters/character" + characterSelected);
 			// playersCharacters ends up local-first then slot order, so index 0 is this player and
 			// index k maps to playersObj[k-1].
@@ -170,9 +170,9 @@ public class GameManager : MonoBehaviour {
 		// initial best.
 		int winner = -100;
 		int pos = 0;
-		int normalizePlayerBy15 = myPlayerCharacterPos;
-		player.transform.GetChild(5).GetComponent<Text>().text = followers[normalizePlayerBy15] + "\nFollowers";
-		int thisFollowers = int.Parse(followers[normalizePlayerBy15]);
+		int seat = myPlayerCharacterPos;
+		player.transform.GetChild(5).GetComponent<Text>().text = followers[seat] + "\nFollowers";
+		int thisFollowers = int.Parse(followers[seat]);
 		// Ties are kept, so every player sharing the top count is highlighted at the end.
 		if(thisFollowers == winner) {
 			posWinner.Add(pos);
@@ -184,16 +184,16 @@ public class GameManager : MonoBehaviour {
 		// players is null until showPlayers has run, in which case only this player is updated.
 		if(players != null) {
 			while(pos < players.Count-1) {
-				normalizePlayerBy15++;
-				if(normalizePlayerBy15 == players.Count) {
-					normalizePlayerBy15 = 0;
+				seat++;
+				if(seat == players.Count) {
+					seat = 0;
 				}
-				int characterSelected = players[normalizePlayerBy15];
-				playersObj[pos].transform.GetChild(3).GetComponent<Text>().text = followers[normalizePlayerBy15] + " Followers";
+				int characterSelected = players[seat];
+				playersObj[pos].transform.GetChild(3).GetComponent<Text>().text = followers[seat] + " Followers";
 				// Incremented before scoring, so pos 0 means the local player and pos n means
 				// playersObj[n-1].
 				pos++;
-				thisFollowers = int.Parse(followers[normalizePlayerBy15]);
+				thisFollowers = int.Parse(followers[seat]);
 				if(thisFollowers == winner) {
 					posWinner.Add(pos);
 				} else if(thisFollowers > winner) {
@@ -221,14 +221,14 @@ public class GameManager : MonoBehaviour {
 		if(setCommentIcon == 1) {
 			// The commenter is the one seated before the next player; index -1 (not found or
 			// first) wraps to the last seat.
-			int nextPlayercommentIconDrawn = (playersCharacters.IndexOf(nextPlayerCharacter) - 1);
-			if(nextPlayercommentIconDrawn < 0) {
-				nextPlayercommentIconDrawn = (playersCharacters.Count - 1);
+			int commenterPos = (playersCharacters.IndexOf(nextPlayerCharacter) - 1);
+			if(commenterPos < 0) {
+				commenterPos = (playersCharacters.Count - 1);
 			}
-			if(nextPlayercommentIconDrawn == 0) {
+			if(commenterPos == 0) {
 				player.transform.Find("CommentImg").GetComponent<Image>().enabled = true;
 			} else {
-				playersObj[nextPlayercommentIconDrawn-1].transform.Find("CommentImg").GetComponent<Image>().enabled = true;
+				playersObj[commenterPos-1].transform.Find("CommentImg").GetComponent<Image>().enabled = true;
 			}
 			post.transform.GetChild(4).gameObject.SetActive(true);
 			post.transform.GetChild(4).GetChild(0).GetComponent<TextMeshProUGUI>().text = LocalizedText.instance.GetTextByString(comment);
@@ -281,15 +281,15 @@ public class GameManager : MonoBehaviour {
         }
     }
     public void cleanRadiancePlayers() {
-        foreach(GameObject playersObj in playersObj) {
-            playersObj.transform.Find("Radiance").GetComponent<Image>().enabled = false;
+        foreach(GameObject playerObj in playersObj) {
+            playerObj.transform.Find("Radiance").GetComponent<Image>().enabled = false;
         }
     }
 	void activePlayersComments() {
-		foreach(GameObject playersObj in playersObj) {
+		foreach(GameObject playerObj in playersObj) {
 			// Half-transparent images mark disconnected players, whose buttons stay off.
-			if(playersObj.transform.Find("Image").GetComponent<Image>().color != new Color(1, 1, 1, 0.5f)) {
-				playersObj.GetComponent<Button>().enabled = true;
+			if(playerObj.transform.Find("Image").GetComponent<Image>().color != new Color(1, 1, 1, 0.5f)) {
+				playerObj.GetComponent<Button>().enabled = true;
 			}
 		}
 	}
@@ -405,15 +405,15 @@ public class GameManager : MonoBehaviour {
 		updateFollowers(followersSTR, true);
 	}
 	/// <summary>
-	/// The returned value is a seat index, not a character; an unknown character gives -1 and
+	/// playerPos is a seat index, not a character; an unknown character gives -1 and
 	/// indexes playersObj[-2].
 	/// </summary>
 	public void playerDisconnected(int playerCharacter) {
-		int nextPlayerCharacter = playersCharacters.IndexOf(playerCharacter);
-		if(nextPlayerCharacter == 0) {
+		int playerPos = playersCharacters.IndexOf(playerCharacter);
+		if(playerPos == 0) {
 			player.transform.Find("Image").GetComponent<Image>().color = new Color(1, 1, 1, 0.5f);
 		} else {
-			playersObj[nextPlayerCharacter-1].transform.Find("Image").GetComponent<Image>().color = new Color(1, 1, 1, 0.5f);
+			playersObj[playerPos-1].transform.Find("Image").GetComponent<Image>().color = new Color(1, 1, 1, 0.5f);
 		}
 	}
 }
