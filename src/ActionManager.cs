@@ -37,11 +37,11 @@ public class ActionManager : MonoBehaviour {
 
         // gameInfo slot 3 and its last slot are both numeric strings; int.Parse throws on anything
         // else, and the last slot carries the special card id.
-        if (int.Parse((string) GameManager.instance.gameInfo.GetValue(3)) == 0) {
+        if (int.Parse(GameManager.instance.gameInfo[3]) == 0) {
             btnSpecials.interactable = false;
         } else {
             btnSpecials.interactable = true;
-            specialCard = int.Parse((string) GameManager.instance.gameInfo.GetValue(GameManager.instance.gameInfo.Length - 1));
+            specialCard = int.Parse(GameManager.instance.gameInfo[GameManager.instance.gameInfo.Length - 1]);
             // A card already played keeps its dimmed look; only an unused, non-zero card is
             // redrawn.
             if(specialCard != 0 && !specialCardUsed){

@@ -127,7 +127,7 @@ public class GameManager : MonoBehaviour {
         }
     }
 	public IEnumerator showSituation() {
-		situationManager.currentSituation = int.Parse(gameInfo.GetValue(2) + "");
+		situationManager.currentSituation = int.Parse(gameInfo[2]);
 		situationCanvas.enabled = true;
 		yield return StartCoroutine(CanvasManager.instance.FadeBackground(true));
 		CanvasManager.instance.transitionImg.GetComponent<Canvas>().enabled = false;

@@ -288,10 +288,10 @@ public class NetworkManager : MonoBehaviour
         // Only Player One will receive this message
         if (!GameObject.Find("CharacterCanvas").GetComponent<Canvas>().enabled)
         {
-            Debug.Log("Receive character " + data.pack.GetValue(2));
+            Debug.Log("Receive character " + data.pack[2]);
             // Field 2 carries the character number and must parse as an integer, or Int32.Parse
             // throws.
-            CharacterManager.instance.characterSelected = Int32.Parse(data.pack.GetValue(2).ToString());
+            CharacterManager.instance.characterSelected = Int32.Parse(data.pack[2]);
             CanvasManager.instance.OpenScreen(2);
         }
     }
@@ -334,11 +334,11 @@ public class NetworkManager : MonoBehaviour
     /// <param name="data"> Received server data</param>
     public void OnShowPost(SocketUDPEvent data)
     {
-        Debug.Log("Show post " + data.pack.GetValue(3) + " for situation " + data.pack.GetValue(2));
+        Debug.Log("Show post " + data.pack[3] + " for situation " + data.pack[2]);
         // Field 2 is the situation, field 3 the post, and field 4 the followers text passed on as
         // is.
-        StartCoroutine(GameManager.instance.showPost(Int32.Parse((string)data.pack.GetValue(2)), Int32.Parse((string)data.pack.GetValue(3))));
-        GameManager.instance.updateFollowers((string)data.pack.GetValue(4), false);
+        StartCoroutine(GameManager.instance.showPost(Int32.Parse(data.pack[2]), Int32.Parse(data.pack[3])));
+        GameManager.instance.updateFollowers(data.pack[4], false);
     }
 
     /// < summary >
@@ -352,30 +352,30 @@ public class NetworkManager : MonoBehaviour
         // -1 is the all-agree case: comment icon, then a turn change after 5 s. Any other pair
         // shows the action in field 6. After that, field 5 of 1 changes turn after 2.5 s, and
         // field 5 of 0 waits and then reports ready.
-        if (Int32.Parse((string)data.pack.GetValue(5)) != -1)
+        if (Int32.Parse(data.pack[5]) != -1)
         {
             // new turn
-            if (Int32.Parse((string)data.pack.GetValue(5)) == 0 && Int32.Parse((string)data.pack.GetValue(6)) == -1
+            if (Int32.Parse(data.pack[5]) == 0 && Int32.Parse(data.pack[6]) == -1
                 ||
-                Int32.Parse((string)data.pack.GetValue(5)) == 1 && Int32.Parse((string)data.pack.GetValue(6)) == -1) // All agree case
+                Int32.Parse(data.pack[5]) == 1 && Int32.Parse(data.pack[6]) == -1) // All agree case
             {
-                StartCoroutine(GameManager.instance.setCommentIconPlayer(Int32.Parse((string)data.pack.GetValue(2)), Int32.Parse((string)data.pack.GetValue(3)), (string)data.pack.GetValue(4)));
+                StartCoroutine(GameManager.instance.setCommentIconPlayer(Int32.Parse(data.pack[2]), Int32.Parse(data.pack[3]), data.pack[4]));
 
-                StartCoroutine(GameManager.instance.changeTurn(Int32.Parse((string)data.pack.GetValue(2)), Int32.Parse((string)data.pack.GetValue(5)), 5f));
+                StartCoroutine(GameManager.instance.changeTurn(Int32.Parse(data.pack[2]), Int32.Parse(data.pack[5]), 5f));
             }
             else
             {
 
-                StartCoroutine(GameManager.instance.showActionPlayer(Int32.Parse((string)data.pack.GetValue(2)), (string)data.pack.GetValue(4), Int32.Parse((string)data.pack.GetValue(6))));
+                StartCoroutine(GameManager.instance.showActionPlayer(Int32.Parse(data.pack[2]), data.pack[4], Int32.Parse(data.pack[6])));
 
                 // start new round case
-                if (Int32.Parse((string)data.pack.GetValue(5)) == 1 && Int32.Parse((string)data.pack.GetValue(6)) != -1)
+                if (Int32.Parse(data.pack[5]) == 1 && Int32.Parse(data.pack[6]) != -1)
                 {
-                    StartCoroutine(GameManager.instance.changeTurn(Int32.Parse((string)data.pack.GetValue(2)), Int32.Parse((string)data.pack.GetValue(5)), 2.5f));
+                    StartCoroutine(GameManager.instance.changeTurn(Int32.Parse(data.pack[2]), Int32.Parse(data.pack[5]), 2.5f));
                 }
 
                 // change user case
-                if (Int32.Parse((string)data.pack.GetValue(5)) == 0)
+                if (Int32.Parse(data.pack[5]) == 0)
                 {
                     StartCoroutine(waitForContinue());
                 }
@@ -445,7 +445,7 @@ public class NetworkManager : MonoBehaviour
     /// <param name="data">Received server data</param>
     public void OnPlayerComment(SocketUDPEvent data)
     {
-        GameManager.instance.showPlayerComment((string)data.pack.GetValue(2));
+        GameManager.instance.showPlayerComment(data.pack[2]);
     }
 
     /// < summary >
@@ -501,7 +501,7 @@ public class NetworkManager : MonoBehaviour
     /// <param name="data">Received server data</param>
     public void OnSpecialCard(SocketUDPEvent data)
     {
-        StartCoroutine(GameManager.instance.showSpecialCardUsed(Int32.Parse((string)data.pack.GetValue(2))));
+        StartCoroutine(GameManager.instance.showSpecialCardUsed(Int32.Parse(data.pack[2])));
     }
 
     /// < summary >
@@ -528,13 +528,13 @@ public class NetworkManager : MonoBehaviour
     {
         // Field 2 equal to 1 passes false to endGame. Any other value, including 0, passes true.
         // Field 3 is the quote.
-        if (Int32.Parse((string)data.pack.GetValue(2)) == 1)
+        if (Int32.Parse(data.pack[2]) == 1)
         {
-            StartCoroutine(GameManager.instance.endGame(false, (string)data.pack.GetValue(3)));
+            StartCoroutine(GameManager.instance.endGame(false, data.pack[3]));
         }
         else
         {
-            StartCoroutine(GameManager.instance.endGame(true, (string)data.pack.GetValue(3)));
+            StartCoroutine(GameManager.instance.endGame(true, data.pack[3]));
         }
     }
 
