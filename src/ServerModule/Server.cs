@@ -372,12 +372,12 @@ namespace ServerModule
                     Debug.Log("[INFO] Total players: " + connectedClients.Count);
                 }
 
-                var eventKeysDictionary2 = new Dictionary<string, string>();
+                var eventKeysDictionary = new Dictionary<string, string>();
 
-                eventKeysDictionary2["callback_name"] = "CHARACTER_SELECTED";
-                eventKeysDictionary2["msg"] = "character selected for 2 players connected!";
-                eventKeysDictionary2["character"] = newClient.character.ToString();
-                eventString = eventKeysDictionary2["callback_name"] + "," + eventKeysDictionary2["msg"] + "," + eventKeysDictionary2["character"];
+                eventKeysDictionary["callback_name"] = "CHARACTER_SELECTED";
+                eventKeysDictionary["msg"] = "character selected for 2 players connected!";
+                eventKeysDictionary["character"] = newClient.character.ToString();
+                eventString = eventKeysDictionary["callback_name"] + "," + eventKeysDictionary["msg"] + "," + eventKeysDictionary["character"];
                 eventBuffer = Encoding.ASCII.GetBytes(eventString);
                 udpServer.Send(eventBuffer, eventBuffer.Length, newClient.remoteEP);
             }
@@ -743,45 +743,45 @@ namespace ServerModule
             //update client comment
             if (int.Parse(pack[3]) == 0 || int.Parse(pack[3]) == 3)
             {
-                Client selectedKVP = (from item in connectedClients.Values select item).ToList().ElementAt(position);
-                selectedKVP.reactionsComment[currentSituationPost - 1].Add(int.Parse(pack[3]));
+                Client selectedClient = (from item in connectedClients.Values select item).ToList().ElementAt(position);
+                selectedClient.reactionsComment[currentSituationPost - 1].Add(int.Parse(pack[3]));
 
             }
             else if (int.Parse(pack[3]) == 1)
             {
-                int playerPos = 0;
+                int playerCharacter = 0;
                 foreach (KeyValuePair<string, Client> client in connectedClients)
                 {
                     if (client.Value.id.Equals(pack[1]))
                     {
-                        playerPos = client.Value.character;
+                        playerCharacter = client.Value.character;
                     }
                 }
 
-                Client selectedKVP = (from item in connectedClients.Values select item).ToList().ElementAt(position);
-                selectedKVP.shareComment[currentSituationPost - 1].Add(playerPos);
+                Client selectedClient = (from item in connectedClients.Values select item).ToList().ElementAt(position);
+                selectedClient.shareComment[currentSituationPost - 1].Add(playerCharacter);
             }
             else if (int.Parse(pack[3]) == 2)
             {
-                int playerPos = 0;
+                int playerCharacter = 0;
                 foreach (KeyValuePair<string, Client> client in connectedClients)
                 {
                     if (client.Value.id.Equals(pack[1]))
                     {
-                        playerPos = client.Value.character;
+                        playerCharacter = client.Value.character;
                     }
                 }
 
                 if (int.Parse(pack[5]) == 1)
                 {
-                    Client selectedKVP = (from item in connectedClients.Values select item).ToList().ElementAt(position);
-                    selectedKVP.reportComment[currentSituationPost - 1].Add(playerPos);
-                    selectedKVP.reportComment[currentSituationPost - 1].Add(playerPos);
+                    Client selectedClient = (from item in connectedClients.Values select item).ToList().ElementAt(position);
+                    selectedClient.reportComment[currentSituationPost - 1].Add(playerCharacter);
+                    selectedClient.reportComment[currentSituationPost - 1].Add(playerCharacter);
                 }
                 else
                 {
-                    Client selectedKVP = (from item in connectedClients.Values select item).ToList().ElementAt(position);
-                    selectedKVP.reportComment[currentSituationPost - 1].Add(playerPos);
+                    Client selectedClient = (from item in connectedClients.Values select item).ToList().ElementAt(position);
+                    selectedClient.reportComment[currentSituationPost - 1].Add(playerCharacter);
                 }
             }
 
@@ -962,8 +962,8 @@ namespace ServerModule
             switch (specialCard)
             {
                 case (int)Client.specialCardEnum.RESET:
-                    Client selectedKVP2 = (from item in connectedClients.Values select item).ToList().ElementAt(position);
-                    selectedKVP2.specialsFollowers[currentSituationPost - 1] = selectedKVP2.specialsFollowers[currentSituationPost - 1] - 20;
+                    Client resetClient = (from item in connectedClients.Values select item).ToList().ElementAt(position);
+                    resetClient.specialsFollowers[currentSituationPost - 1] = resetClient.specialsFollowers[currentSituationPost - 1] - 20;
                     break;
                 case (int)Client.specialCardEnum.TROLL:
                     connectedClients[pack[1]].trolled = true;
@@ -973,9 +973,9 @@ namespace ServerModule
                     connectedClients[pack[1]].specialsFollowers[currentSituationPost - 1] = connectedClients[pack[1]].specialsFollowers[currentSituationPost - 1] + 20;
                     break;
                 case (int)Client.specialCardEnum.REPORT:
-                    Client selectedKVP1 = (from item in connectedClients.Values select item).ToList().ElementAt(position);
-                    selectedKVP1.reportComment[currentSituationPost - 1].Add(connectedClients[pack[1]].character);
-                    selectedKVP1.reportComment[currentSituationPost - 1].Add(connectedClients[pack[1]].character);
+                    Client reportedClient = (from item in connectedClients.Values select item).ToList().ElementAt(position);
+                    reportedClient.reportComment[currentSituationPost - 1].Add(connectedClients[pack[1]].character);
+                    reportedClient.reportComment[currentSituationPost - 1].Add(connectedClients[pack[1]].character);
                     break;
                 case (int)Client.specialCardEnum.VIRAL:
                     connectedClients[pack[1]].viral = true;
@@ -1065,13 +1065,13 @@ namespace ServerModule
 
         private void OnReceiveDisconnect(string[] pack, IPEndPoint anyIP)
         {
-            Dictionary <string, string> eventDictionary2 = new Dictionary<string, string>();
+            Dictionary <string, string> eventKeysDictionary = new Dictionary<string, string>();
             string eventString = string.Empty;
             byte[] eventBuffer = null;
 
-            eventDictionary2["callback_name"] = "USER_DISCONNECTED";
-            eventDictionary2["msg"] = pack[1];
-            eventDictionary2["isMasterServer"] = pack[2];
+            eventKeysDictionary["callback_name"] = "USER_DISCONNECTED";
+            eventKeysDictionary["msg"] = pack[1];
+            eventKeysDictionary["isMasterServer"] = pack[2];
 
             int count = 0;
             foreach (KeyValuePair<string, Client> client in connectedClients)
@@ -1080,13 +1080,13 @@ namespace ServerModule
                 {
                     client.Value.connected = false;
 
-                    eventDictionary2["playerCharacter"] = client.Value.character.ToString();
+                    eventKeysDictionary["playerCharacter"] = client.Value.character.ToString();
                     break;
                 }
                 count++;
             }
 
-            eventString = eventDictionary2["callback_name"] + "," + eventDictionary2["msg"] + "," + eventDictionary2["isMasterServer"] + "," + eventDictionary2["playerCharacter"];
+            eventString = eventKeysDictionary["callback_name"] + "," + eventKeysDictionary["msg"] + "," + eventKeysDictionary["isMasterServer"] + "," + eventKeysDictionary["playerCharacter"];
             eventBuffer = Encoding.ASCII.GetBytes(eventString);
             
             foreach (KeyValuePair<string, Client> client in connectedClients)

@@ -319,7 +319,7 @@ namespace UDPClientModule
         {
             serverIP = string.Empty;
             string myIP = string.Empty;
-            string myIP2 = string.Empty;
+            string networkPrefix = string.Empty;
             string strHostName = Dns.GetHostName();
 
             Debug.Log("CLIENT HOST: " + strHostName);
@@ -339,9 +339,9 @@ namespace UDPClientModule
                 return string.Empty;
             }
             noNetwork = false;
-            myIP2 = myIP.Remove(myIP.LastIndexOf('.'));
-            serverIP = myIP2 + "." + NetworkManager.instance.serverID.text;
-            return (myIP2 + "." + NetworkManager.instance.serverID.text);
+            networkPrefix = myIP.Remove(myIP.LastIndexOf('.'));
+            serverIP = networkPrefix + "." + NetworkManager.instance.serverID.text;
+            return (networkPrefix + "." + NetworkManager.instance.serverID.text);
         }
 
         private void OnDestroy()
