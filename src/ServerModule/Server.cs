@@ -200,7 +200,6 @@ namespace ServerModule
                 }
             }
 
-            if (ip == string.Empty) ip = string.Empty;
             return ip;
         }
 
@@ -264,8 +263,7 @@ namespace ServerModule
                     udpServerState = UDPServerState.CONNECTED;
                     IPEndPoint anyIP = new IPEndPoint(IPAddress.Any, 0);
                     byte[] data = udpServer.Receive(ref anyIP);
-                    string text = Encoding.ASCII.GetString(data);
-                    receivedMsg = text;
+                    receivedMsg = Encoding.ASCII.GetString(data);
                     
                     pack = receivedMsg.Split(Delimiter);
 
@@ -319,7 +317,6 @@ namespace ServerModule
             Debug.Log("receive ping");
             if (connectedClients.Count < roomSize)
             {
-                var eventDictionary = new Dictionary<string, string>();
                 var eventKeysDictionary = new Dictionary<string, string>();
                 var eventString = string.Empty;
                 byte[] eventBuffer = null;
@@ -333,7 +330,6 @@ namespace ServerModule
             }
             else
             {
-                var eventDictionary = new Dictionary<string, string>();
                 var eventKeysDictionary = new Dictionary<string, string>();
                 var eventString = string.Empty;
                 byte[] eventBuffer = null;
@@ -520,8 +516,7 @@ namespace ServerModule
 
                 foreach (KeyValuePair<string, Client> allClients in connectedClients)
                 {
-                    Client c = allClients.Value;
-                    eventKeysDictionary["character_" + allClients.Key] = c.character.ToString();
+                    eventKeysDictionary["character_" + allClients.Key] = allClients.Value.character.ToString();
                     eventString = eventString + "," + eventKeysDictionary["character_" + allClients.Key];
 
                     if (allClients.Value.remoteEP.Equals(client.Value.remoteEP))

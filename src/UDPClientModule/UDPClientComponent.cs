@@ -263,7 +263,7 @@ namespace UDPClientModule
                     // Wire format is "callbackID,payload"; commas inside the payload become extra
                     // fields for the receiver.
                     var united = callbackID + "," + _pack;
-                    byte[] data = Encoding.UTF8.GetBytes(united.ToString());
+                    byte[] data = Encoding.UTF8.GetBytes(united);
 
                     IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(serverURL), serverPort);
                     Debug.Log("Emit data to " + endPoint + ": " + callbackID);
